@@ -1,0 +1,73 @@
+using System;
+using System.Runtime.InteropServices;
+using GARTARO.CaptureOneTangent;
+
+namespace GARTARO.TangentWrapper;
+
+public class TangentPropertyProviderWrapper : IDisposable
+{
+    private unsafe CaptureOneTangentPropertyProvider* m_pPropertiesProvider;
+
+    public unsafe TangentPropertyProviderWrapper()
+    {
+        CaptureOneTangentPropertyProvider* ptr = (CaptureOneTangentPropertyProvider*)Module1.Allocate(24uL);
+        bool constructed = false;
+        CaptureOneTangentPropertyProvider* result;
+        try
+        {
+            if (ptr != null)
+            {
+                result = Module1.CreatePropertyProvider(ptr);
+            }
+            else
+            {
+                result = null;
+            }
+            constructed = true;
+        }
+        finally
+        {
+            if (!constructed)
+            {
+                Module1.delete(ptr, 24uL);
+            }
+        }
+        m_pPropertiesProvider = result;
+        GC.KeepAlive(this);
+    }
+
+    private unsafe void ReleaseNativeProvider()
+    {
+        CaptureOneTangentPropertyProvider* pointer = m_pPropertiesProvider;
+        if (pointer != null)
+        {
+            Module1.yt((std.ProviderHandle*)pointer);
+            Module1.delete(pointer, 24uL);
+            m_pPropertiesProvider = null;
+        }
+    }
+
+    private void DisposeManaged()
+    {
+        ReleaseNativeProvider();
+    }
+
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    {
+        if (disposing)
+        {
+            DisposeManaged();
+        }
+        else
+        {
+            ReleaseNativeProvider();
+        }
+    }
+
+    public void Dispose()
+    {
+        Dispose(disposing: true);
+        GC.SuppressFinalize(this);
+        GC.KeepAlive(this);
+    }
+}
