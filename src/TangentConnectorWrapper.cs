@@ -8,6 +8,39 @@ public class TangentConnectorWrapper : IDisposable
 {
     private unsafe CaptureOneTangentConnector* m_pConnector;
 
+    public unsafe TangentConnectorWrapper(ITangentCommandsCallbacks argCallbacks)
+    {
+        CaptureOneTangentConnector* ptr = (CaptureOneTangentConnector*)Module1.Allocate(48uL);
+        bool constructed = false;
+        CaptureOneTangentConnector* result;
+        try
+        {
+            if (ptr != null)
+            {
+                result = Module1.CreateTangentConnector(ptr, argCallbacks);
+            }
+            else
+            {
+                result = null;
+            }
+            constructed = true;
+        }
+        finally
+        {
+            if (!constructed)
+            {
+                Module1.delete(ptr, 48uL);
+            }
+        }
+        m_pConnector = result;
+        GC.KeepAlive(this);
+    }
+
+    ~TangentConnectorWrapper()
+    {
+        Dispose(disposing: false);
+    }
+
     private unsafe void ReleaseNativeConnector()
     {
         CaptureOneTangentConnector* pointer = m_pConnector;

@@ -36,6 +36,11 @@ public class TangentPropertyProviderWrapper : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~TangentPropertyProviderWrapper()
+    {
+        Dispose(disposing: false);
+    }
+
     private unsafe void ReleaseNativeProvider()
     {
         CaptureOneTangentPropertyProvider* pointer = m_pPropertiesProvider;
