@@ -62,7 +62,10 @@ public class TangentConnectorWrapper : IDisposable
         CaptureOneTangentConnector* ptr = m_pConnector;
         if (ptr != null)
         {
-            Module1.IsTangentConnectorValid(ptr);
+            if (Module1.IsTangentConnectorValid(ptr))
+            {
+                Module1.StartTangentReceiver(ptr);
+            }
             GC.KeepAlive(this);
         }
     }

@@ -4,7 +4,7 @@ using std;
 
 namespace GARTARO.CaptureOneTangent;
 
-public static unsafe class Module1
+internal static unsafe class Module1
 {
     public static void* Allocate(ulong argSize)
     {
@@ -29,21 +29,28 @@ public static unsafe class Module1
 
     public static CaptureOneTangentConnector* CreateTangentConnector(CaptureOneTangentConnector* argConnector, ITangentCommandsCallbacks argCallbacks)
     {
-        argConnector->m_Callbacks = GCHandle.ToIntPtr(GCHandle.Alloc(argCallbacks));
+        argConnector->m_Receiver = GCHandle.ToIntPtr(GCHandle.Alloc(new TangentReceiver(argCallbacks)));
         return argConnector;
+    }
+
+    public static void StartTangentReceiver(CaptureOneTangentConnector* argConnector)
+    {
+        ((TangentReceiver)GCHandle.FromIntPtr(argConnector->m_Receiver).Target).Start();
     }
 
     public static void ReleaseTangentConnector(CaptureOneTangentConnector* argConnector)
     {
-        if (argConnector->m_Callbacks != 0)
+        if (argConnector->m_Receiver != 0)
         {
-            GCHandle.FromIntPtr(argConnector->m_Callbacks).Free();
-            argConnector->m_Callbacks = 0;
+            GCHandle receiver = GCHandle.FromIntPtr(argConnector->m_Receiver);
+            ((TangentReceiver)receiver.Target).Stop();
+            receiver.Free();
+            argConnector->m_Receiver = 0;
         }
     }
 
     public static bool IsTangentConnectorValid(CaptureOneTangentConnector* argConnector)
     {
-        return argConnector->m_Callbacks != 0;
+        return argConnector->m_Receiver != 0;
     }
 }

@@ -1,7 +1,7 @@
 namespace std;
 
 // The property provider's handle, its first member; Module1.yt releases it.
-public struct ProviderHandle
+internal struct ProviderHandle
 {
     public nint m_pProvider;
 }

@@ -3,14 +3,14 @@ using std;
 namespace GARTARO.CaptureOneTangent;
 
 // Native part of TangentConnectorWrapper, allocated with 48 bytes.
-public struct CaptureOneTangentConnector
+internal struct CaptureOneTangentConnector
 {
-    // GCHandle of the editor's ITangentCommandsCallbacks.
-    public nint m_Callbacks;
+    // GCHandle of the TangentReceiver that holds the editor's ITangentCommandsCallbacks.
+    public nint m_Receiver;
 }
 
 // Native part of TangentPropertyProviderWrapper, allocated with 24 bytes.
-public struct CaptureOneTangentPropertyProvider
+internal struct CaptureOneTangentPropertyProvider
 {
     public ProviderHandle m_Handle;
 }
