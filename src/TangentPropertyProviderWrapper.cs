@@ -46,7 +46,7 @@ public class TangentPropertyProviderWrapper : IDisposable
         CaptureOneTangentPropertyProvider* pointer = m_pPropertiesProvider;
         if (pointer != null)
         {
-            Module1.yt((std.ProviderHandle*)pointer);
+            Module1.ReleaseProviderHandle((std.ProviderHandle*)pointer);
             Module1.delete(pointer, 24uL);
             m_pPropertiesProvider = null;
         }

@@ -22,7 +22,7 @@ internal static unsafe class Module1
         return argProvider;
     }
 
-    public static void yt(ProviderHandle* argHandle)
+    public static void ReleaseProviderHandle(ProviderHandle* argHandle)
     {
         *argHandle = default;
     }
