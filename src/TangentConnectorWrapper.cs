@@ -10,14 +10,14 @@ public class TangentConnectorWrapper : IDisposable
 
     public unsafe TangentConnectorWrapper(ITangentCommandsCallbacks argCallbacks)
     {
-        CaptureOneTangentConnector* ptr = (CaptureOneTangentConnector*)Module1.Allocate(48uL);
+        CaptureOneTangentConnector* ptr = (CaptureOneTangentConnector*)NativeMethods.Allocate(48uL);
         bool constructed = false;
         CaptureOneTangentConnector* result;
         try
         {
             if (ptr != null)
             {
-                result = Module1.CreateTangentConnector(ptr, argCallbacks);
+                result = NativeMethods.CreateTangentConnector(ptr, argCallbacks);
             }
             else
             {
@@ -29,7 +29,7 @@ public class TangentConnectorWrapper : IDisposable
         {
             if (!constructed)
             {
-                Module1.delete(ptr, 48uL);
+                NativeMethods.delete(ptr, 48uL);
             }
         }
         m_pConnector = result;
@@ -46,8 +46,8 @@ public class TangentConnectorWrapper : IDisposable
         CaptureOneTangentConnector* pointer = m_pConnector;
         if (pointer != null)
         {
-            Module1.ReleaseTangentConnector(pointer);
-            Module1.delete(pointer, 48uL);
+            NativeMethods.ReleaseTangentConnector(pointer);
+            NativeMethods.delete(pointer, 48uL);
             m_pConnector = null;
         }
     }
@@ -62,9 +62,9 @@ public class TangentConnectorWrapper : IDisposable
         CaptureOneTangentConnector* ptr = m_pConnector;
         if (ptr != null)
         {
-            if (Module1.IsTangentConnectorValid(ptr))
+            if (NativeMethods.IsTangentConnectorValid(ptr))
             {
-                Module1.StartTangentReceiver(ptr);
+                NativeMethods.StartTangentReceiver(ptr);
             }
             GC.KeepAlive(this);
         }

@@ -10,14 +10,14 @@ public class TangentPropertyProviderWrapper : IDisposable
 
     public unsafe TangentPropertyProviderWrapper()
     {
-        CaptureOneTangentPropertyProvider* ptr = (CaptureOneTangentPropertyProvider*)Module1.Allocate(24uL);
+        CaptureOneTangentPropertyProvider* ptr = (CaptureOneTangentPropertyProvider*)NativeMethods.Allocate(24uL);
         bool constructed = false;
         CaptureOneTangentPropertyProvider* result;
         try
         {
             if (ptr != null)
             {
-                result = Module1.CreatePropertyProvider(ptr);
+                result = NativeMethods.CreatePropertyProvider(ptr);
             }
             else
             {
@@ -29,7 +29,7 @@ public class TangentPropertyProviderWrapper : IDisposable
         {
             if (!constructed)
             {
-                Module1.delete(ptr, 24uL);
+                NativeMethods.delete(ptr, 24uL);
             }
         }
         m_pPropertiesProvider = result;
@@ -46,8 +46,8 @@ public class TangentPropertyProviderWrapper : IDisposable
         CaptureOneTangentPropertyProvider* pointer = m_pPropertiesProvider;
         if (pointer != null)
         {
-            Module1.ReleaseProviderHandle((std.ProviderHandle*)pointer);
-            Module1.delete(pointer, 24uL);
+            NativeMethods.ReleaseProviderHandle((std.ProviderHandle*)pointer);
+            NativeMethods.delete(pointer, 24uL);
             m_pPropertiesProvider = null;
         }
     }

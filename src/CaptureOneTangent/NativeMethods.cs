@@ -4,7 +4,7 @@ using std;
 
 namespace GARTARO.CaptureOneTangent;
 
-internal static unsafe class Module1
+internal static unsafe class NativeMethods
 {
     public static void* Allocate(ulong argSize)
     {
