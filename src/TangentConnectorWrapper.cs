@@ -43,11 +43,10 @@ public class TangentConnectorWrapper : IDisposable
 
     private unsafe void ReleaseNativeConnector()
     {
-        CaptureOneTangentConnector* pointer = m_pConnector;
-        if (pointer != null)
+        if (m_pConnector != null)
         {
-            NativeMethods.ReleaseTangentConnector(pointer);
-            NativeMethods.delete(pointer, 48uL);
+            NativeMethods.ReleaseTangentConnector(m_pConnector);
+            NativeMethods.delete(m_pConnector, 48uL);
             m_pConnector = null;
         }
     }
@@ -59,12 +58,11 @@ public class TangentConnectorWrapper : IDisposable
 
     public unsafe void StartReceiver()
     {
-        CaptureOneTangentConnector* ptr = m_pConnector;
-        if (ptr != null)
+        if (m_pConnector != null)
         {
-            if (NativeMethods.IsTangentConnectorValid(ptr))
+            if (NativeMethods.IsTangentConnectorValid(m_pConnector))
             {
-                NativeMethods.StartTangentReceiver(ptr);
+                NativeMethods.StartTangentReceiver(m_pConnector);
             }
             GC.KeepAlive(this);
         }

@@ -43,11 +43,10 @@ public class TangentPropertyProviderWrapper : IDisposable
 
     private unsafe void ReleaseNativeProvider()
     {
-        CaptureOneTangentPropertyProvider* pointer = m_pPropertiesProvider;
-        if (pointer != null)
+        if (m_pPropertiesProvider != null)
         {
-            NativeMethods.ReleaseProviderHandle((std.ProviderHandle*)pointer);
-            NativeMethods.delete(pointer, 24uL);
+            NativeMethods.ReleaseProviderHandle((std.ProviderHandle*)m_pPropertiesProvider);
+            NativeMethods.delete(m_pPropertiesProvider, 24uL);
             m_pPropertiesProvider = null;
         }
     }
