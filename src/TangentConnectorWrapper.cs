@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using GARTARO.CaptureOneTangent;
 
 namespace GARTARO.TangentWrapper;
@@ -68,7 +67,7 @@ public class TangentConnectorWrapper : IDisposable
         }
     }
 
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposing)
         {

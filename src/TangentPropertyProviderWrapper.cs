@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using GARTARO.CaptureOneTangent;
 
 namespace GARTARO.TangentWrapper;
@@ -56,7 +55,7 @@ public class TangentPropertyProviderWrapper : IDisposable
         ReleaseNativeProvider();
     }
 
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposing)
         {
